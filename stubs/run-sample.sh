@@ -1,0 +1,21 @@
+#!/bin/sh
+# Starts Reprise on this Linux machine with the stand-ins: an Xvfb screen (:99) unless DISPLAY is
+# set, two player processes named "Spotify" and "Melon Player" (copies of sleep) that own the
+# sample's audio sessions, and a copy of stubs/sample.txt as the description (REPRISE_STUB).
+set -e
+cd "$(dirname "$0")/.."
+work=$(mktemp -d)
+trap 'kill $(jobs -p) 2>/dev/null; rm -rf "$work"' EXIT INT TERM
+if [ -z "$DISPLAY" ]; then
+    Xvfb :99 -screen 0 1920x1080x24 -nolisten tcp &
+    export DISPLAY=:99
+    sleep 1
+fi
+cp /bin/sleep "$work/Spotify"
+cp /bin/sleep "$work/Melon Player"
+"$work/Spotify" infinity &
+"$work/Melon Player" infinity &
+cp stubs/sample.txt "$work/description.txt"
+export REPRISE_STUB="$work/description.txt"
+echo "Description: $REPRISE_STUB (DISPLAY=$DISPLAY)"
+dotnet run --project src/Reprise.csproj
