@@ -1,6 +1,6 @@
 #!/bin/sh
 # Starts Reprise on this Linux machine with the stand-ins: an Xvfb screen (:99) unless DISPLAY is
-# set, two player processes named "Spotify" and "Melon Player" (copies of sleep) that own the
+# set (with xcompmgr when installed), two player processes named "Spotify" and "Melon Player" (copies of sleep) that own the
 # sample's audio sessions, and a copy of stubs/sample.txt as the description (REPRISE_STUB).
 set -e
 cd "$(dirname "$0")/.."
@@ -10,6 +10,8 @@ if [ -z "$DISPLAY" ]; then
     Xvfb :99 -screen 0 1920x1080x24 -nolisten tcp &
     export DISPLAY=:99
     sleep 1
+    # A compositor, when installed, lets the transparent strip show the taskbar through it.
+    if command -v xcompmgr >/dev/null; then xcompmgr & fi
 fi
 cp /bin/sleep "$work/Spotify"
 cp /bin/sleep "$work/Melon Player"

@@ -64,9 +64,10 @@ internal sealed class App : Application
                     return;
                 }
                 var strip = ((MenuBarActivatedEventArgs)args).Bounds;
-                // Above the strip, right-aligned with it, as a flyout from the taskbar.
-                panel.Position = new PixelPoint(Math.Max(0, strip.Right - (int)panel.Width), Math.Max(0, strip.Y - 480));
                 panel.Show();
+                // Above the strip, right-aligned with it, once the panel has its height.
+                var size = PixelSize.FromSize(panel.ClientSize, panel.RenderScaling);
+                panel.Position = new PixelPoint(Math.Max(0, strip.Right - size.Width), Math.Max(0, strip.Y - size.Height - 8));
                 panel.Activate();
             };
             panel.Closed += (_, _) => desktop.Shutdown();

@@ -113,7 +113,7 @@ internal sealed class NowPlayingWindow : Window
         try
         {
             var picked = Current?.Id;
-            var labels = snapshots.Select(s => $"{(s.IsPlaying ? "▶" : "⏸")} {s.AppId} · {s.Title}").ToArray();
+            var labels = snapshots.Select(s => $"{(s.IsPlaying ? "▶" : "Ⅱ")} {s.AppId} · {s.Title}").ToArray();
             if (!labels.SequenceEqual(_sessions.ItemsSource?.Cast<string>() ?? []))
             {
                 _snapshots = snapshots;

@@ -176,7 +176,7 @@ static int rect_of(HWND window, RECT *r)
 static int created_index(HWND window)
 {
     for (int i = 0; i < MAX; i++)
-        if (created[i].id && created[i].id == (Window)window) return i;
+        if (created[i].id == (Window)window) return i;
     return -1;
 }
 
@@ -295,7 +295,7 @@ int IsIconic(HWND window)
 
 int DestroyWindow(HWND window)
 {
-    int slot = created_index(window);
+    int slot = window ? created_index(window) : -1;
     if (slot < 0) { errno = INVALID_HANDLE; return 0; }
     XDestroyWindow(display, created[slot].id);
     XSync(display, False);
