@@ -5,18 +5,22 @@
 set -e
 cd "$(dirname "$0")/.."
 work=$(mktemp -d)
-trap 'kill $(jobs -p) 2>/dev/null; rm -rf "$work"' EXIT INT TERM
+pids=
+trap 'kill $pids 2>/dev/null; rm -rf "$work"' EXIT INT TERM
 if [ -z "$DISPLAY" ]; then
     Xvfb :99 -screen 0 1920x1080x24 -nolisten tcp &
+    pids="$pids $!"
     export DISPLAY=:99
     sleep 1
     # A compositor, when installed, lets the transparent strip show the taskbar through it.
-    if command -v xcompmgr >/dev/null; then xcompmgr & fi
+    if command -v xcompmgr >/dev/null; then xcompmgr & pids="$pids $!"; fi
 fi
 cp /bin/sleep "$work/Spotify"
 cp /bin/sleep "$work/Melon Player"
 "$work/Spotify" infinity &
+pids="$pids $!"
 "$work/Melon Player" infinity &
+pids="$pids $!"
 cp stubs/sample.txt "$work/description.txt"
 export REPRISE_STUB="$work/description.txt"
 echo "Description: $REPRISE_STUB (DISPLAY=$DISPLAY)"

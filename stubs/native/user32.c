@@ -7,7 +7,8 @@
  *   monitor <left> <top> <right> <bottom> <dpi>        the one monitor (default: the X screen, 96)
  *   taskbar <left> <top> <right> <bottom>              a window of class Shell_TrayWnd
  *   element <id> <class> <kind> <l> <t> <r> <b>        drawn as a lighter box on the taskbar
- *   window <class> <left> <top> <right> <bottom>       another application window, kept low
+ *   window <class> <left> <top> <right> <bottom>       another application window, kept low (each
+ *                                                      lowered in turn; Progman is the desktop)
  *   foreground <class> <left> <top> <right> <bottom>   the foreground window, raised
  *   dwm off                                            every DWM call fails with E_FAIL
  * DWM thumbnails are bookkeeping only (a renderer is not rebuilt): nothing is drawn into them.
@@ -142,7 +143,9 @@ static void refresh(void)
     {
         if (next[i].id) continue;
         int taskbar = !strcmp(next[i].cls, "Shell_TrayWnd");
-        next[i].id = create(next[i].cls, next[i].rect, taskbar ? 0x1c1c1c : next[i].foreground ? 0x10263a : 0x3a5f8a, 0);
+        int desktop = !strcmp(next[i].cls, "Progman");
+        next[i].id = create(next[i].cls, next[i].rect,
+            taskbar ? 0x1c1c1c : desktop ? 0x5a6470 : next[i].foreground ? 0x10263a : 0x3a5f8a, 0);
         for (int e = 0; taskbar && e < element_count; e++)
         {
             RECT c = { elements[e].left - next[i].rect.left + 2, elements[e].top - next[i].rect.top + 6,
