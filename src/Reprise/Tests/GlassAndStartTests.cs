@@ -1,10 +1,15 @@
 /*
- * The glass lens rules, and the start's join of the playing session to the strip's state.
+ * The glass lens rules, the backdrop's on/off branches (under an X display, as the README's test
+ * command runs them), and the start's join of the playing session to the strip's state.
  */
 using System.Numerics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Threading;
 using Reprise.Core;
 using Reprise.Desktop;
 using Reprise.Platform.Windows.Glass;
+using Reprise.Platform.Windows.Media;
 
 namespace Reprise.Tests;
 
@@ -31,6 +36,32 @@ public sealed class GlassAndStartTests
         var source = GlassOptics.SourcePosition(new(0, 0), size, new(10, 0));
         Assert.Equal(50 - 50 / GlassScene.Magnification + 10, source.X, 3);
         Assert.Equal(40 - 40 / GlassScene.Magnification, source.Y, 3);
+    }
+
+    [Fact]
+    public void BackdropFollowsThePanelAndTheTheme()
+    {
+        AppBuilder.Configure<App>().UsePlatformDetect().SetupWithoutStarting();
+        var preferences = new PreferencesStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json"));
+        new Window { Width = 400, Height = 600, Position = new(100, 100) }.Show();
+        var panel = new NowPlayingWindow(new WindowsMediaSessionService(), preferences) { Position = new(120, 120) };
+        using var backdrop = new WindowsGlassBackdrop(panel, preferences);
+        void Settle() => Dispatcher.UIThread.MainLoop(new CancellationTokenSource(500).Token);
+
+        panel.Show();
+        Settle();
+        Assert.True(panel.RefractiveBackdropActive);
+        Assert.NotEqual(0, backdrop.BackgroundHandle);
+        preferences.Update(current => current with { PanelTheme = PanelTheme.Solid });
+        Settle();
+        Assert.False(panel.RefractiveBackdropActive);
+        preferences.Update(current => current with { PanelTheme = PanelTheme.Liquid });
+        Settle();
+        Assert.True(panel.RefractiveBackdropActive);
+        panel.Hide();
+        Settle();
+        Assert.False(panel.RefractiveBackdropActive);
+        Assert.Null(backdrop.Error);
     }
 
     [Fact]
