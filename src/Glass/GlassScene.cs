@@ -130,7 +130,9 @@ internal sealed class GlassScene : IDisposable
             foreach (var (handle, rectangle) in found)
             {
                 nint[] thumbnails = new nint[_regions.Count];
-                var source = new SourceWindow(handle, rectangle, thumbnails);
+                // Bounds start empty and are set only once the thumbnails get their properties, so a
+                // failed size query below is retried on the next call.
+                var source = new SourceWindow(handle, default, thumbnails);
                 _sources.Add(source);
                 for (int i = 0; i < thumbnails.Length; i++)
                 {
