@@ -127,7 +127,7 @@ internal sealed class GlassScene : IDisposable
         if (sequenceChanged)
         {
             ReleaseSources();
-            foreach (var (handle, rectangle) in found)
+            foreach (var (handle, _) in found)
             {
                 nint[] thumbnails = new nint[_regions.Count];
                 // Bounds start empty and are set only once the thumbnails get their properties, so a
