@@ -152,7 +152,7 @@ internal sealed class GlassScene : IDisposable
             var source = _sources[i]; var rectangle = found[i].Rectangle;
             // Rewriting hundreds of thumbnails costs native calls, so work is skipped unless the
             // window set, the source rectangle or the panel moved.
-            if (!sequenceChanged && rectangle.Equals((object)source.Bounds) && bounds.Equals((object)_lastBounds))
+            if (!sequenceChanged && rectangle.Equals(source.Bounds) && bounds.Equals(_lastBounds))
             {
                 continue;
             }
