@@ -218,7 +218,6 @@ internal sealed class WindowsTaskbarLyricsPublisher: IMenuBarPublisher
             _window = CreateWindow();
             _windowClosed = false;
         }
-        TaskbarRect rectangle;
         // Any one of these hides the strip: not running or lyrics off, empty text with no artwork,
         // no taskbar geometry, no room from the layout, or a fullscreen app on the taskbar's
         // monitor.
@@ -231,7 +230,7 @@ internal sealed class WindowsTaskbarLyricsPublisher: IMenuBarPublisher
                 _state.ShowsArtwork,
                 _text.TextWidth,
                 _state.ReservesTextWidth && !_state.HidesText,
-                _state.PrefersLeft) is not { } nextRectangle
+                _state.PrefersLeft) is not { } rectangle
             || WindowsTaskbarGeometry.IsFullscreen(frame.Monitor))
         {
             _widthTimer.Stop();
@@ -243,7 +242,6 @@ internal sealed class WindowsTaskbarLyricsPublisher: IMenuBarPublisher
             }
             return;
         }
-        rectangle = nextRectangle;
         // A reported DPI of 0 is treated as 96. For example, 144 DPI gives a scale of 1.5 and a
         // gap of round(4 × 1.5 × 2) = 12 px.
         var dpi = frame.Dpi is 0 ? 96 : frame.Dpi;
