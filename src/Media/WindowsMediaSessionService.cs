@@ -155,7 +155,7 @@ internal sealed class WindowsMediaSessionSource: IWindowsMediaSessionSource
             }
             // Wrappers whose sessions are gone are not carried into the new list.
             _sessions = next;
-            return [.. next.Cast<IWindowsMediaSession>()];
+            return [.. next];
         }
         finally
         {
