@@ -71,7 +71,8 @@ internal static class GlassNativeWindow
     internal static void Destroy(nint handle) => DestroyWindow(handle);
 
     private const uint WsExToolWindow = 0x80, WsExTransparent = 0x20, WsExNoActivate = 0x08000000, WsPopup = 0x80000000;
-    private const uint SwpNoActivate = 0x10, SwpShowWindow = 0x40, GwHwndNext = 2, DwmwaTransitionsForceDisabled = 3;
+    private const uint SwpNoActivate = 0x10, SwpShowWindow = 0x40, DwmwaTransitionsForceDisabled = 3;
+    internal const uint GwHwndNext = 2;
     private const int SwHide = 0;
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]

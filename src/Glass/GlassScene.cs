@@ -184,7 +184,7 @@ internal sealed class GlassScene : IDisposable
         var seen = new HashSet<nint>();
         // Follows GetWindow with command 2 from the panel's window; the seen set stops the walk if
         // a handle ever repeats.
-        for (nint window = GetWindow(_foreground, 2); window != 0 && seen.Add(window); window = GetWindow(window, 2))
+        for (nint window = GetWindow(_foreground, GlassNativeWindow.GwHwndNext); window != 0 && seen.Add(window); window = GetWindow(window, GlassNativeWindow.GwHwndNext))
         {
             if (window == _parent || !IsWindowVisible(window) || IsIconic(window))
             {
